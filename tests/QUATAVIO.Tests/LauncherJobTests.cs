@@ -8,6 +8,8 @@ namespace Quatavio.Bootstrap.Tests;
 /// <summary>Starts the built QUATAVIO.exe under mono as a user does, and answers its dialog with xdotool.</summary>
 public sealed class LauncherJobTests : TempFolderTest
 {
+    public LauncherJobTests() => Put("QUATAVIO.exe");
+
     private void Put(string file, string target = "")
     {
         var destination = Path.Combine(Dir, target, file);
@@ -42,7 +44,6 @@ public sealed class LauncherJobTests : TempFolderTest
     [Fact]
     public void StartsTheAppInTheLaunchersFolderWhenTheRuntimeIsFound()
     {
-        Put("QUATAVIO.exe");
         Put("Quatavio.Poc.exe");
         AddRuntime("8.0.11");
 
@@ -55,15 +56,12 @@ public sealed class LauncherJobTests : TempFolderTest
     [Fact]
     public void ReportsAMissingAppNextToTheLauncher()
     {
-        Put("QUATAVIO.exe");
-
         Assert.Equal(1, Start(Dir, "^QUATAVIO$").Code);
     }
 
     [Fact]
     public void InstallsTheBundledRuntimeThenStartsTheApp()
     {
-        Put("QUATAVIO.exe");
         Put("Quatavio.Poc.exe");
         Put("windowsdesktop-runtime-win-x64.exe", "redist");
 
@@ -77,7 +75,6 @@ public sealed class LauncherJobTests : TempFolderTest
     [Fact]
     public void TellsTheUserWhenTheInstallerFails()
     {
-        Put("QUATAVIO.exe");
         Put("Quatavio.Poc.exe");
         WriteScript("redist/windowsdesktop-runtime-win-x64.exe", "exit 5");
 
@@ -87,7 +84,6 @@ public sealed class LauncherJobTests : TempFolderTest
     [Fact]
     public void ReportsAnAppThatCannotBeStarted()
     {
-        Put("QUATAVIO.exe");
         File.WriteAllText(Path.Combine(Dir, "Quatavio.Poc.exe"), "not a program");
         AddRuntime("8.0.11");
 
