@@ -307,8 +307,13 @@ internal static class DotNetDesktopRuntime
             using var response = client.GetAsync(RuntimeAkaMsUrl).GetAwaiter().GetResult();
             response.EnsureSuccessStatusCode();
             using var remote = response.Content.ReadAsStream();
-            using var local = File.Create(destination);
-            remote.CopyTo(local);
+            var partial = destination + ".part";
+            using (var local = File.Create(partial))
+            {
+                remote.CopyTo(local);
+            }
+
+            File.Move(partial, destination);
             detail = "Downloaded runtime installer.";
             return destination;
         }
