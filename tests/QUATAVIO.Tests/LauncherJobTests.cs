@@ -25,11 +25,8 @@ public sealed class LauncherJobTests : TempFolderTest
             UseShellExecute = false,
             RedirectStandardOutput = true,
         })!;
-        if (dialogTitle is not null)
-        {
-            Assert.Equal(0, Run("bash",
-                $"-c \"timeout 60 xdotool search --sync --name '{dialogTitle}' && sleep 1 && xdotool key Return\""));
-        }
+        var answered = dialogTitle is null || Run("bash",
+            $"-c \"timeout 60 xdotool search --sync --name '{dialogTitle}' && sleep 1 && xdotool key Return\"") == 0;
 
         var exited = launcher.WaitForExit(60000);
         if (!exited)
@@ -37,6 +34,7 @@ public sealed class LauncherJobTests : TempFolderTest
             launcher.Kill();
         }
 
+        Assert.True(answered);
         Assert.True(exited);
         return (launcher.ExitCode, launcher.StandardOutput.ReadToEnd().Trim());
     }
